@@ -70,8 +70,8 @@ public class ItemDrop : MonoBehaviour
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool flag)
         {
             Localization localization = Localization.instance;
-            string tooltip = localization.Localize(item.m_shared.m_description);
             SharedData shared = item.m_shared;
+            string tooltip = localization.Localize(shared.m_description);
             if (!string.IsNullOrEmpty(shared.m_setName)) tooltip += "\n" + shared.m_setName + ": " + localization.Localize(shared.m_setStatusEffect == null ? "" : shared.m_setStatusEffect.m_name);
             return tooltip;
         }

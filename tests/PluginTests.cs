@@ -177,13 +177,14 @@ public sealed class PluginTests : IDisposable
     [Fact]
     public void Words_AreNotAdded_ForAModNotLoadedOrAnotherLanguage()
     {
+        const string keys = "$wf_item_greatsword_iron $ms_enemy_wolfking $vc_food_fishstew", unknown = "[wf_item_greatsword_iron] [ms_enemy_wolfking] [vc_food_fishstew]";
         Load("Korean");
-        Assert.Equal("[wf_item_greatsword_iron] [ms_enemy_wolfking] [vc_food_fishstew]", L.Localize("$wf_item_greatsword_iron $ms_enemy_wolfking $vc_food_fishstew"));
+        Assert.Equal(unknown, L.Localize(keys));
 
         Register(Warfare, Monstrum, Cuisine);
         L.SetupLanguage("English");
         MonoBehaviour.RunFrame();
-        Assert.Equal("[wf_item_greatsword_iron] [ms_enemy_wolfking] [vc_food_fishstew]", L.Localize("$wf_item_greatsword_iron $ms_enemy_wolfking $vc_food_fishstew"));
+        Assert.Equal(unknown, L.Localize(keys));
     }
 
     [Fact]
