@@ -255,8 +255,7 @@ namespace IntegratedKoreanPatch
                 if (registered == null) return;
                 foreach (object wrapper in registered)
                 {
-                    object value = prefab.GetValue(wrapper);
-                    GameObject gameObject = value as GameObject;
+                    GameObject gameObject = prefab.GetValue(wrapper) as GameObject;
                     string[] record;
                     // Only prefabs whose name is a key in SouthsilArmor.tsv are relabelled. Other
                     // registered items are skipped.
