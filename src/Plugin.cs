@@ -247,15 +247,15 @@ namespace IntegratedKoreanPatch
             {
                 PluginInfo info;
                 if (!Chainloader.PluginInfos.TryGetValue("southsil.SouthsilArmor", out info) || info.Instance == null) return;
-                Type item = info.Instance.GetType().Assembly.GetType("ItemManager.Item", true);
-                FieldInfo all = item.GetField("registeredItems", BindingFlags.NonPublic | BindingFlags.Static);
-                FieldInfo prefab = item.GetField("Prefab", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                if (all == null || prefab == null) throw new MissingFieldException("Southsil ItemManager binding");
-                IEnumerable registered = all.GetValue(null) as IEnumerable;
+                Type itemType = info.Instance.GetType().Assembly.GetType("ItemManager.Item", true);
+                FieldInfo registeredField = itemType.GetField("registeredItems", BindingFlags.NonPublic | BindingFlags.Static);
+                FieldInfo prefabField = itemType.GetField("Prefab", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                if (registeredField == null || prefabField == null) throw new MissingFieldException("Southsil ItemManager binding");
+                IEnumerable registered = registeredField.GetValue(null) as IEnumerable;
                 if (registered == null) return;
                 foreach (object wrapper in registered)
                 {
-                    GameObject gameObject = prefab.GetValue(wrapper) as GameObject;
+                    GameObject gameObject = prefabField.GetValue(wrapper) as GameObject;
                     string[] record;
                     // Only prefabs whose name is a key in SouthsilArmor.tsv are relabelled. Other
                     // registered items are skipped.
