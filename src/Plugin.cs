@@ -78,7 +78,7 @@ namespace IntegratedKoreanPatch
         {
             try
             {
-                // Any failure while reading leaves the target dictionary empty or partly filled.
+                // Any failure while reading leaves the target dictionary empty.
                 // The load is logged and skipped, not rethrown, so the other tables still load.
                 // Rows are added only after the whole file has parsed, so a parse error adds no
                 // rows at all.
